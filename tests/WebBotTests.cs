@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -25,6 +29,8 @@ namespace WebBot.Tests
                 info.ArgumentList.Add(a);
             info.Environment["HOME"] = HOME;
             info.Environment["MONO_IOMAP"] = "all";
+            info.Environment["MONO_BROWSER_ENGINE"] = "webkit";
+            info.Environment["MONO_PATH"] = Path.Combine(RACINE, "stubs/mono-webkit/bin/Debug/net48");
             Process p = Process.Start(info);
             PROCESSUS.Add(p);
             return p;
@@ -43,8 +49,54 @@ namespace WebBot.Tests
             catch (IOException) { return null; }
         }
 
+        // Serves "<html><body>/N</body></html>" for the path /N on a port of its own, counting requests.
+        private readonly HttpListener SERVEUR = new HttpListener();
+        private readonly ConcurrentDictionary<string, int> REQUETES = new ConcurrentDictionary<string, int>();
+        private string URL;
+
+        private void Servir()
+        {
+            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            URL = "http://127.0.0.1:" + ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            SERVEUR.Prefixes.Add(URL + "/");
+            SERVEUR.Start();
+            new Thread(() =>
+            {
+                while (SERVEUR.IsListening)
+                {
+                    HttpListenerContext c;
+                    try { c = SERVEUR.GetContext(); }
+                    catch (HttpListenerException) { return; }
+                    REQUETES.AddOrUpdate(c.Request.Url.AbsolutePath, 1, (k, n) => n + 1);
+                    byte[] page = Encoding.UTF8.GetBytes(Page(c.Request.Url.AbsolutePath));
+                    c.Response.OutputStream.Write(page);
+                    c.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private static string Page(string chemin)
+        {
+            return "<html><body>" + chemin + "</body></html>";
+        }
+
+        // Writes the job file whole, as the main tool's new file appears.
+        private void Travaux(string id, params string[] lignes)
+        {
+            File.WriteAllLines(Path.Combine(DOSSIER, "travaux.tmp"), lignes);
+            File.Move(Path.Combine(DOSSIER, "travaux.tmp"), Path.Combine(DOSSIER, id + ".dat"));
+        }
+
+        private bool Telecharge(string id, int n)
+        {
+            return Attendre(() => Lire(Path.Combine(DOSSIER, id + "_" + n + ".dat")) == Page("/" + n));
+        }
+
         public void Dispose()
         {
+            SERVEUR.Close();
             foreach (Process p in PROCESSUS)
             {
                 p.Kill(true);
@@ -78,6 +130,41 @@ namespace WebBot.Tests
             File.WriteAllText(values, "<values>\n<value name=\"WebBot.exe\"\ntype=\"int\">11001</value>\n</values>");
             Assert.True(Demarrer().WaitForExit(20000));
             Assert.Contains(">11001<", Lire(values));
+        }
+
+        [Fact]
+        public void TelechargementEcritChaquePage()
+        {
+            Servir();
+            Travaux("T", "0|" + URL + "/0", "1|" + URL + "/1");
+            Demarrer("T");
+            Assert.True(Telecharge("T", 0));
+            Assert.True(Telecharge("T", 1));
+            Assert.False(File.Exists(Path.Combine(DOSSIER, "T.dat")));
+        }
+
+        [Fact]
+        public void CompteurIgnoreLesLignesDejaPrises()
+        {
+            Servir();
+            Travaux("T", "0|" + URL + "/0", "1|" + URL + "/1");
+            Demarrer("T");
+            Assert.True(Telecharge("T", 1));
+            Assert.True(Attendre(() => !File.Exists(Path.Combine(DOSSIER, "T.dat"))));
+            Travaux("T", "0|" + URL + "/0", "1|" + URL + "/1", "2|" + URL + "/2");
+            Assert.True(Telecharge("T", 2));
+            Assert.Equal(1, REQUETES["/0"]);
+            Assert.Equal(1, REQUETES["/1"]);
+        }
+
+        [Fact]
+        public void LigneIllisibleAbandonnee()
+        {
+            Servir();
+            Travaux("T", "0|not a url", "1|" + URL + "/1");
+            Demarrer("T");
+            Assert.True(Telecharge("T", 1));
+            Assert.False(File.Exists(Path.Combine(DOSSIER, "T_0.dat")));
         }
     }
 }

@@ -1,0 +1,120 @@
+// Stand-in browser engine, not a real one: Mono's WebBrowser control loads it when
+// MONO_BROWSER_ENGINE=webkit. It fetches pages and keeps their HTML; no rendering, no scripts.
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Windows.Forms;
+using Mono.WebBrowser;
+using Mono.WebBrowser.DOM;
+
+namespace Mono.WebKit
+{
+    public class WebBrowser : IWebBrowser
+    {
+        private Control HOTE;
+        private IDocument DOCUMENT;
+
+        public bool Load(IntPtr handle, int width, int height)
+        {
+            HOTE = Control.FromHandle(handle);
+            return true;
+        }
+
+        public INavigation Navigation
+        {
+            get
+            {
+                return Membres.Creer<INavigation>(new Dictionary<string, Func<object[], object>>
+                {
+                    { "Go", args => args[0] is string url ? ALLER(url) : throw new NotSupportedException("Go") }
+                });
+            }
+        }
+
+        public IDocument Document { get { return DOCUMENT; } }
+
+        // Fetches the page now (a failure throws to the caller), then raises the load events from
+        // the message loop, as an engine does.
+        private object ALLER(string url)
+        {
+            string html;
+            using (WebClient client = new WebClient())
+                html = client.DownloadString(url);
+            IElement element = Membres.Creer<IElement>(new Dictionary<string, Func<object[], object>> { { "get_OuterHTML", args => html } });
+            HOTE.BeginInvoke((MethodInvoker)delegate
+            {
+                DOCUMENT = Membres.Creer<IDocument>(new Dictionary<string, Func<object[], object>>
+                {
+                    { "get_Url", args => url },
+                    { "get_DocumentElement", args => element }
+                });
+                LoadStarted?.Invoke(this, new LoadStartedEventArgs(url, null));
+                LoadCommited?.Invoke(this, new LoadCommitedEventArgs(url));
+                LoadFinished?.Invoke(this, new LoadFinishedEventArgs(url));
+            });
+            return null;
+        }
+
+        public void Shutdown() { }
+        public void FocusIn(FocusOption focus) { }
+        public void FocusOut() { }
+        public void Activate() { }
+        public void Deactivate() { }
+        public void Resize(int width, int height) { }
+        public void Render(byte[] data) { throw new NotSupportedException(); }
+        public void Render(string html) { throw new NotSupportedException(); }
+        public void Render(string html, string uri, string contentType) { throw new NotSupportedException(); }
+        public void ExecuteScript(string script) { throw new NotSupportedException(); }
+        public bool Initialized { get { return HOTE != null; } }
+        public IWindow Window { get { throw new NotSupportedException(); } }
+        public bool Offline { get; set; }
+
+#pragma warning disable 67
+        public event NodeEventHandler KeyDown, KeyPress, KeyUp, MouseClick, MouseDoubleClick, MouseDown, MouseEnter, MouseLeave, MouseMove, MouseUp;
+        public event EventHandler Focus;
+        public event CreateNewWindowEventHandler CreateNewWindow;
+        public event AlertEventHandler Alert;
+        public event LoadStartedEventHandler LoadStarted;
+        public event LoadCommitedEventHandler LoadCommited;
+        public event ProgressChangedEventHandler ProgressChanged;
+        public event LoadFinishedEventHandler LoadFinished;
+        public event StatusChangedEventHandler StatusChanged;
+        public event SecurityChangedEventHandler SecurityChanged;
+        public event ContextMenuEventHandler ContextMenuShown;
+        public event NavigationRequestedEventHandler NavigationRequested;
+#pragma warning restore 67
+    }
+
+    // Answers the named members of a large DOM interface; every other member throws NotSupportedException.
+    class Membres : RealProxy
+    {
+        private Dictionary<string, Func<object[], object>> REPONSES;
+
+        private Membres(Type type, Dictionary<string, Func<object[], object>> reponses) : base(type)
+        {
+            REPONSES = reponses;
+        }
+
+        public static T Creer<T>(Dictionary<string, Func<object[], object>> reponses)
+        {
+            return (T)new Membres(typeof(T), reponses).GetTransparentProxy();
+        }
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            IMethodCallMessage appel = (IMethodCallMessage)msg;
+            try
+            {
+                if (!REPONSES.ContainsKey(appel.MethodName))
+                    throw new NotSupportedException(appel.MethodName);
+                return new ReturnMessage(REPONSES[appel.MethodName](appel.Args), null, 0, appel.LogicalCallContext, appel);
+            }
+            catch (System.Exception e)
+            {
+                return new ReturnMessage(e, appel);
+            }
+        }
+    }
+}
