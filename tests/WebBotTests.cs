@@ -22,7 +22,8 @@ namespace WebBot.Tests
         private Process Demarrer(params string[] args)
         {
             File.Copy(Path.Combine(RACINE, "src/bin/Debug/net48/WebBot.exe"), Path.Combine(DOSSIER, "WebBot.exe"), true);
-            ProcessStartInfo info = new ProcessStartInfo("xvfb-run") { WorkingDirectory = DOSSIER };
+            // Its output is read here rather than left to the test host's own streams.
+            ProcessStartInfo info = new ProcessStartInfo("xvfb-run") { WorkingDirectory = DOSSIER, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string a in new[] { "-a", "mono", "WebBot.exe" })
                 info.ArgumentList.Add(a);
             foreach (string a in args)
@@ -32,6 +33,8 @@ namespace WebBot.Tests
             info.Environment["MONO_BROWSER_ENGINE"] = "webkit";
             info.Environment["MONO_PATH"] = Path.Combine(RACINE, "stubs/mono-webkit/bin/Debug/net48");
             Process p = Process.Start(info);
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
             PROCESSUS.Add(p);
             return p;
         }
