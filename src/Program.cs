@@ -185,6 +185,7 @@ namespace WebBot
                             }
 
 
+                            RECHERCHE_URL_FILE_SIZE = fileInfo.Length;
                             //Supprimer le fichier pour eviter les doublons
                             try
                             {
@@ -192,6 +193,10 @@ namespace WebBot
                                 // the main tool contains only new lines; the counter still guards
                                 // against a file that was not deleted.
                                 File.Delete(RECHERCHE_URL_FILE);
+                                // A deleted file leaves no size behind: the next file is read
+                                // whatever its length, while one that could not be deleted is
+                                // skipped until its size changes.
+                                RECHERCHE_URL_FILE_SIZE = 0;
                             }
                             catch
                             {
@@ -202,9 +207,6 @@ namespace WebBot
                         {
                             if (ANALYSE_LOG) Console.WriteLine("[ANALYSE URL SANS MODIFICATION : Sortie ]");
                         }
-                        // The size is kept even after deletion, so a new file of exactly the same
-                        // length is taken as unchanged and skipped.
-                        RECHERCHE_URL_FILE_SIZE = fileInfo.Length;
                     }
                     else
                     {

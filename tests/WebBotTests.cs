@@ -169,5 +169,17 @@ namespace WebBot.Tests
             Assert.True(Telecharge("T", 1));
             Assert.False(File.Exists(Path.Combine(DOSSIER, "T_0.dat")));
         }
+
+        [Fact]
+        public void NouveauFichierDeMemeTailleLu()
+        {
+            Servir();
+            Travaux("T", "0|" + URL + "/0");
+            Demarrer("T");
+            Assert.True(Telecharge("T", 0));
+            Assert.True(Attendre(() => !File.Exists(Path.Combine(DOSSIER, "T.dat"))));
+            Travaux("T", "1|" + URL + "/1");
+            Assert.True(Telecharge("T", 1));
+        }
     }
 }
