@@ -15,6 +15,15 @@ namespace Mono.WebKit
     {
         private Control HOTE;
         private IDocument DOCUMENT;
+        private readonly INavigation NAVIGATION;
+
+        public WebBrowser()
+        {
+            NAVIGATION = Membres.Creer<INavigation>(new Dictionary<string, Func<object[], object>>
+            {
+                { "Go", args => args[0] is string url ? ALLER(url) : throw new NotSupportedException("Go") }
+            });
+        }
 
         public bool Load(IntPtr handle, int width, int height)
         {
@@ -22,16 +31,7 @@ namespace Mono.WebKit
             return true;
         }
 
-        public INavigation Navigation
-        {
-            get
-            {
-                return Membres.Creer<INavigation>(new Dictionary<string, Func<object[], object>>
-                {
-                    { "Go", args => args[0] is string url ? ALLER(url) : throw new NotSupportedException("Go") }
-                });
-            }
-        }
+        public INavigation Navigation { get { return NAVIGATION; } }
 
         public IDocument Document { get { return DOCUMENT; } }
 
