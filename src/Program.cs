@@ -261,9 +261,9 @@ namespace WebBot
 
         void URL_TELECHARGEMENT(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
-            // DocumentCompleted fires once per frame as well as for the main document; this flag
-            // makes only the first completion per navigation be saved.
-            if (Enregistrement == false)
+            // DocumentCompleted fires once per frame as well as for the main document, frames often
+            // first; only the main document's completion is saved, once per navigation.
+            if (Enregistrement == false && e.Url == WEBBROWSER.Url)
             {
                 if (Program.ANALYSE_LOG) Console.WriteLine("[ TELECHARGEMENT VALIDE DE " + WEBBROWSER.Url.AbsoluteUri + " ]");
                 // Output name is "<id>_<number>.dat" next to the exe, the number coming from the

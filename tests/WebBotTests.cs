@@ -80,9 +80,10 @@ namespace WebBot.Tests
             }) { IsBackground = true }.Start();
         }
 
+        // The page /3 holds a frame, which the engine completes before the page.
         private static string Page(string chemin)
         {
-            return "<html><body>" + chemin + "</body></html>";
+            return "<html><body>" + (chemin == "/3" ? "<iframe src=\"/cadre\"></iframe>" : "") + chemin + "</body></html>";
         }
 
         // Writes the job file whole, as the main tool's new file appears.
@@ -139,10 +140,11 @@ namespace WebBot.Tests
         public void TelechargementEcritChaquePage()
         {
             Servir();
-            Travaux("T", "0|" + URL + "/0", "1|" + URL + "/1");
+            Travaux("T", "0|" + URL + "/0", "1|" + URL + "/1", "3|" + URL + "/3");
             Demarrer("T");
             Assert.True(Telecharge("T", 0));
             Assert.True(Telecharge("T", 1));
+            Assert.True(Telecharge("T", 3));
             Assert.False(File.Exists(Path.Combine(DOSSIER, "T.dat")));
         }
 

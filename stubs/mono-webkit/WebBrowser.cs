@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Mono.WebBrowser;
 using Mono.WebBrowser.DOM;
@@ -35,14 +36,25 @@ namespace Mono.WebKit
 
         public IDocument Document { get { return DOCUMENT; } }
 
-        // Fetches the page now (a failure throws to the caller), then raises the load events from
-        // the message loop, as an engine does.
+        // Fetches the page and its frames now (a failure of the page throws to the caller), then raises
+        // the load events from the message loop, as an engine does: each frame finishes first, while
+        // the page's text is read only up to that frame's tag.
         private object ALLER(string url)
         {
             string html;
+            string lu = null;
+            MatchCollection cadres;
             using (WebClient client = new WebClient())
+            {
                 html = client.DownloadString(url);
-            IElement element = Membres.Creer<IElement>(new Dictionary<string, Func<object[], object>> { { "get_OuterHTML", args => html } });
+                cadres = Regex.Matches(html, "<i?frame\\s[^>]*?src=[\"']?([^\"' >]+)[^>]*>", RegexOptions.IgnoreCase);
+                foreach (Match cadre in cadres)
+                {
+                    try { client.DownloadString(new Uri(new Uri(url), cadre.Groups[1].Value)); }
+                    catch (WebException) { }
+                }
+            }
+            IElement element = Membres.Creer<IElement>(new Dictionary<string, Func<object[], object>> { { "get_OuterHTML", args => lu } });
             HOTE.BeginInvoke((MethodInvoker)delegate
             {
                 DOCUMENT = Membres.Creer<IDocument>(new Dictionary<string, Func<object[], object>>
@@ -52,6 +64,12 @@ namespace Mono.WebKit
                 });
                 LoadStarted?.Invoke(this, new LoadStartedEventArgs(url, null));
                 LoadCommited?.Invoke(this, new LoadCommitedEventArgs(url));
+                foreach (Match cadre in cadres)
+                {
+                    lu = html.Substring(0, cadre.Index + cadre.Length);
+                    LoadFinished?.Invoke(this, new LoadFinishedEventArgs(new Uri(new Uri(url), cadre.Groups[1].Value).AbsoluteUri));
+                }
+                lu = html;
                 LoadFinished?.Invoke(this, new LoadFinishedEventArgs(url));
             });
             return null;
