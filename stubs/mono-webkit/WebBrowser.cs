@@ -43,15 +43,17 @@ namespace Mono.WebKit
         {
             string html;
             string lu = null;
-            MatchCollection cadres;
+            // Each frame's address, keyed by where its tag ends in the page.
+            List<KeyValuePair<int, string>> cadres = new List<KeyValuePair<int, string>>();
             using (WebClient client = new WebClient())
             {
                 html = client.DownloadString(url);
-                cadres = Regex.Matches(html, "<i?frame\\s[^>]*?src=[\"']?([^\"' >]+)[^>]*>", RegexOptions.IgnoreCase);
-                foreach (Match cadre in cadres)
+                foreach (Match balise in Regex.Matches(html, "<i?frame\\s[^>]*?src=[\"']?([^\"' >]+)[^>]*>", RegexOptions.IgnoreCase))
                 {
-                    try { client.DownloadString(new Uri(new Uri(url), cadre.Groups[1].Value)); }
+                    string cadre = new Uri(new Uri(url), balise.Groups[1].Value).AbsoluteUri;
+                    try { client.DownloadString(cadre); }
                     catch (WebException) { }
+                    cadres.Add(new KeyValuePair<int, string>(balise.Index + balise.Length, cadre));
                 }
             }
             IElement element = Membres.Creer<IElement>(new Dictionary<string, Func<object[], object>> { { "get_OuterHTML", args => lu } });
@@ -64,10 +66,10 @@ namespace Mono.WebKit
                 });
                 LoadStarted?.Invoke(this, new LoadStartedEventArgs(url, null));
                 LoadCommited?.Invoke(this, new LoadCommitedEventArgs(url));
-                foreach (Match cadre in cadres)
+                foreach (KeyValuePair<int, string> cadre in cadres)
                 {
-                    lu = html.Substring(0, cadre.Index + cadre.Length);
-                    LoadFinished?.Invoke(this, new LoadFinishedEventArgs(new Uri(new Uri(url), cadre.Groups[1].Value).AbsoluteUri));
+                    lu = html.Substring(0, cadre.Key);
+                    LoadFinished?.Invoke(this, new LoadFinishedEventArgs(cadre.Value));
                 }
                 lu = html;
                 LoadFinished?.Invoke(this, new LoadFinishedEventArgs(url));
