@@ -14,7 +14,7 @@ namespace WebBot
 
         public static bool ERREUR_LOG = false;
 
-        static private bool UPDATE_BROTHER = true;
+        static private bool UPDATE_BROWSER = true;
 
         public static string ID_RECHERCHE = String.Empty;
 
@@ -22,7 +22,7 @@ namespace WebBot
         static void Main(string[] args)
         {
             //Mise a jours du navigateur
-            if(UPDATE_BROTHER) {
+            if(UPDATE_BROWSER) {
                 int majorVer, intIEver; //Utiliser pour la modification du registre afin d'utiliser la version du navigateur installé
                 using (WebBrowser WBver = new WebBrowser())
                 {
