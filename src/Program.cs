@@ -48,10 +48,10 @@ namespace WebBot
                     // mode used by the embedded control; without it WebBrowser renders in IE7
                     // mode. An existing value is never overwritten, so a later IE upgrade keeps
                     // the old mode.
-                    using (RegistryKey Regkey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                    using (RegistryKey Regkey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION", RegistryKeyPermissionCheck.ReadWriteSubTree))
                     {
-                        if (Regkey.GetValue(System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".exe") == null) 
-                            Regkey.SetValue(System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".exe", intIEver, RegistryValueKind.DWord);
+                        if (Regkey.GetValue(Process.GetCurrentProcess().ProcessName + ".exe") == null) 
+                            Regkey.SetValue(Process.GetCurrentProcess().ProcessName + ".exe", intIEver, RegistryValueKind.DWord);
                     }
                 }
                 catch
