@@ -89,7 +89,7 @@ namespace WebBot
                 // Main never returns once the job file is in use: this loop is the message pump.
                 // DoEvents is what lets the timer tick and the WebBrowser raise DocumentCompleted
                 // on this STA thread; without it no page would ever finish and IS_BUSY would stay
-                // true. CLOSE is never set in the shown code.
+                // true. CLOSE is never set.
                 while (!CLOSE)
                 {
                     // Only one page is handed to the browser at a time; the next URL waits until
